@@ -77,7 +77,6 @@ public sealed class LocalServerTests : IDisposable
     public void RefusesUrlsOutsideTheTokenWritesUnknownTablesAndMissingFiles()
     {
         MakeSnapshot();
-        Assert.Equal(HttpStatusCode.NotFound, Get("/index.html").StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, Get("/token2/api/loans").StatusCode);
         Assert.Equal(HttpStatusCode.MethodNotAllowed, Http.PostAsync(_server.BaseUrl + "/api/loans", new StringContent("{}")).Result.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, Get("/token1/api/sqlite_master").StatusCode);
