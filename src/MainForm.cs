@@ -182,12 +182,13 @@ public class MainForm : Form
             cw.Settings.IsPasswordAutosaveEnabled = false;
             cw.Settings.IsGeneralAutofillEnabled = false;
 
-            // New-window: always open in the default browser
+            // New-window: web addresses open in the default browser; other schemes and local files are dropped
             cw.NewWindowRequested += (_, e) =>
             {
                 // Marking the request handled stops WebView2 from opening its own popup window.
                 e.Handled = true;
-                try { OpenExternal(e.Uri); } catch { }
+                if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
+                    try { OpenExternal(e.Uri); } catch { }
             };
 
             // Recorded before every navigation, so after a failure this holds the URL that failed,

@@ -122,18 +122,30 @@ public class MainFormTests
     }
 
     [Fact]
-    public void NewWindowRequest_IsHandledInsteadOfOpeningAPopup()
+    public void NewWindowRequest_IsHandledInsteadOfOpeningAPopup_AndRunsNoLocalFile()
     {
         using var ui = new Ui();
         ui.PumpUntilOffline();
         var cw = ui.Web.CoreWebView2;
-        var args = (CoreWebView2NewWindowRequestedEventArgs)Activator.CreateInstance(typeof(CoreWebView2NewWindowRequestedEventArgs),
-            BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { "https://lending.example/loan" }, null);
-
         var handlers = (Delegate)typeof(CoreWebView2).GetField("NewWindowRequested", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cw);
-        handlers.DynamicInvoke(cw, args);
+        CoreWebView2NewWindowRequestedEventArgs Request(string uri)
+        {
+            var args = (CoreWebView2NewWindowRequestedEventArgs)Activator.CreateInstance(typeof(CoreWebView2NewWindowRequestedEventArgs),
+                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { uri }, null);
+            handlers.DynamicInvoke(cw, args);
+            return args;
+        }
 
-        Assert.True(args.Handled);
+        Assert.True(Request("https://lending.example/loan").Handled);
+
+        // A page asking for a local program must not get it run.
+        string script = Path.GetTempFileName(), marker = script + ".ran";
+        File.WriteAllText(script, "#!/bin/sh\ntouch " + marker + "\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+        Assert.True(Request(script).Handled);
+        System.Threading.Thread.Sleep(500);
+        Assert.False(File.Exists(marker));
+        File.Delete(script);
     }
 
     [Fact]
