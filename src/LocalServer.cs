@@ -90,8 +90,10 @@ public class LocalServer
 
     private void SendFile(HttpListenerResponse response, string relativePath)
     {
-        string file = _webroot.Length == 0 ? "" : Path.Combine(_webroot, relativePath);
-        if (File.Exists(file))
+        string root = _webroot.Length == 0 ? "" : Path.GetFullPath(_webroot) + Path.DirectorySeparatorChar;
+        string file = root.Length == 0 ? "" : Path.GetFullPath(Path.Combine(root, relativePath));
+        // A path that resolves outside the webroot counts as missing.
+        if (file.StartsWith(root, StringComparison.Ordinal) && File.Exists(file))
             Send(response, 200, MimeMapping.GetMimeMapping(file), File.ReadAllBytes(file));
         else
             SendText(response, 404, "Not found: " + relativePath);

@@ -74,13 +74,14 @@ public sealed class LocalServerTests : IDisposable
     }
 
     [Fact]
-    public void RefusesUrlsOutsideTheTokenWritesUnknownTablesAndMissingFiles()
+    public void RefusesUrlsOutsideTheTokenWritesUnknownTablesAndMissingOrOutsideFiles()
     {
         MakeSnapshot();
         Assert.Equal(HttpStatusCode.NotFound, Get("/token2/api/loans").StatusCode);
         Assert.Equal(HttpStatusCode.MethodNotAllowed, Http.PostAsync(_server.BaseUrl + "/api/loans", new StringContent("{}")).Result.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, Get("/token1/api/sqlite_master").StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, Get("/token1/missing.js").StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, Get("/token1/%252e%252e%252floans.db").StatusCode);
     }
 
     [Fact]
