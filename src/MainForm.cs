@@ -75,12 +75,12 @@ public class MainForm : Form
     {
         // Compute fractions of the primary work area (excludes taskbar)
         var wa = Screen.PrimaryScreen.WorkingArea;
-        int target_w = (int)(wa.Width * 0.85);
-        int target_h = (int)(wa.Height * 0.88);
+        int targetWidth = (int)(wa.Width * 0.85);
+        int targetHeight = (int)(wa.Height * 0.88);
         // Clamp to work area
-        target_w = Math.Max(1000, Math.Min(target_w, wa.Width));
-        target_h = Math.Max(680,  Math.Min(target_h, wa.Height));
-        Size = new Size(target_w, target_h);
+        targetWidth = Math.Max(1000, Math.Min(targetWidth, wa.Width));
+        targetHeight = Math.Max(680,  Math.Min(targetHeight, wa.Height));
+        Size = new Size(targetWidth, targetHeight);
         // Keep reasonable min bounds even on huge monitors
         this.MinimumSize = new Size(900, 600);
     }
@@ -159,8 +159,8 @@ public class MainForm : Form
         {
             // A per-user data folder under LocalApplicationData keeps the browser profile out of
             // the install directory.
-            string d = Path.Combine(_configDir!, "webview2");
-            var env = await CoreWebView2Environment.CreateAsync(null, d);
+            string userDataFolder = Path.Combine(_configDir!, "webview2");
+            var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
             await _web.EnsureCoreWebView2Async(env);
             var cw = _web.CoreWebView2;
 
