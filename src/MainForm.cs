@@ -82,7 +82,7 @@ public class MainForm : Form
         targetHeight = Math.Max(680,  Math.Min(targetHeight, wa.Height));
         Size = new Size(targetWidth, targetHeight);
         // Keep reasonable min bounds even on huge monitors
-        this.MinimumSize = new Size(900, 600);
+        MinimumSize = new Size(900, 600);
     }
 
     private Icon LoadAppIcon()
@@ -164,10 +164,9 @@ public class MainForm : Form
             await _web.EnsureCoreWebView2Async(env);
             var cw = _web.CoreWebView2;
 
-            CoreWebView2Settings s = cw.Settings;
             // The app version is appended to the default agent string rather than replacing it, so
             // the server can still identify the browser.
-            s.UserAgent = s.UserAgent + " TalroRel/" + Program.AppVersion;
+            cw.Settings.UserAgent += " TalroRel/" + Program.AppVersion;
             cw.Settings.AreDevToolsEnabled = false;
             cw.Settings.AreDefaultContextMenusEnabled = false;
             cw.Settings.IsZoomControlEnabled = false;
@@ -202,7 +201,7 @@ public class MainForm : Form
             {
                 try
                 {
-                    string current = (cw.Source ?? "");
+                    string current = cw.Source ?? "";
                     // The offline panel appears only when a live-site navigation fails; a failed
                     // local-server navigation falls through to the else branch and is reported as
                     // a normal page.
