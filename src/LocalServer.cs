@@ -17,7 +17,7 @@ namespace TalroRel;
 /// </summary>
 public class LocalServer
 {
-    private readonly string _root;
+    private readonly string _prefix;
     private readonly string _tokenPath;
     private readonly string _webroot;
     private readonly string _dbPath;
@@ -25,9 +25,9 @@ public class LocalServer
 
     public LocalServer(int port, string token, string webroot, string dbPath)
     {
-        _root = "http://localhost:" + port + "/";
+        _prefix = "http://localhost:" + port + "/";
         _tokenPath = "/" + token;
-        BaseUrl = _root + token;
+        BaseUrl = _prefix + token;
         _webroot = webroot;
         _dbPath = dbPath;
     }
@@ -42,7 +42,7 @@ public class LocalServer
     public void Start()
     {
         var listener = new HttpListener();
-        listener.Prefixes.Add(_root);
+        listener.Prefixes.Add(_prefix);
         listener.Start();
         _listener = listener;
         // Requests are answered on the thread pool, not on the UI thread that starts the server.
